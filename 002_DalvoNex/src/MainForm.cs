@@ -61,7 +61,7 @@ namespace DalvoNex
             root.RowCount = 4;
             root.Padding = new Padding(22);
             root.BackColor = pageBack;
-            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 72));
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 80));
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 52));
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 52));
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
@@ -73,7 +73,7 @@ namespace DalvoNex
             Label title = new Label();
             title.Text = "MelbeTo 私人节点";
             title.Dock = DockStyle.Top;
-            title.Height = 36;
+            title.Height = 46;
             title.ForeColor = textMain;
             title.Font = new Font(Font.FontFamily, 22F, FontStyle.Bold);
             statusLabel = new Label();
@@ -234,7 +234,7 @@ namespace DalvoNex
             if (!connected) return;
             long bytes = NetworkInterface.GetAllNetworkInterfaces().Sum(delegate(NetworkInterface nic)
             {
-                IPInterfaceStatistics stats = nic.GetIPStatistics();
+                IPv4InterfaceStatistics stats = nic.GetIPv4Statistics();
                 return stats.BytesReceived + stats.BytesSent;
             });
             if (lastBytes >= 0) chart.AddSample(bytes - lastBytes);
