@@ -53,13 +53,13 @@ namespace DalvoNex.Tests
             string registry = Path.Combine(box.Home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "internet settings", "values.xml");
             Assert.Equal(0, box.Run("MelbeToAPP.exe", "--connect-test", "--keep-connected"));
             Assert.Contains("proxy-core", File.ReadAllText("/proc/" + box.Read("core.pid").Trim() + "/cmdline"));
-            Assert.True(Sandbox.Listens(box.Port));
+            Assert.True(MelbeToService.CanConnect(box.Port));
             Assert.Matches("ProxyEnable\"\\s+type=\"int\">1<", File.ReadAllText(registry));
             Assert.Contains("127.0.0.1:" + box.Port, File.ReadAllText(registry));
 
             Assert.Equal(0, box.Run("MelbeToAPP.exe", "--connect-test"));
             Assert.False(File.Exists(Path.Combine(box.Data, "core.pid")));
-            Assert.False(Sandbox.Listens(box.Port));
+            Assert.False(MelbeToService.CanConnect(box.Port));
             Assert.Matches("ProxyEnable\"\\s+type=\"int\">0<", File.ReadAllText(registry));
 
             File.Delete(Path.Combine(box.App, "core", "proxy-core"));

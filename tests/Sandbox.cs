@@ -78,21 +78,5 @@ namespace DalvoNex.Tests
             listener.Stop();
             return port;
         }
-
-        public static bool Listens(int port)
-        {
-            try
-            {
-                using (TcpClient client = new TcpClient())
-                {
-                    client.Connect(IPAddress.Loopback, port);
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
     }
 }

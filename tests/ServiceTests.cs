@@ -99,12 +99,12 @@ namespace DalvoNex.Tests
                 MelbeToService.ApplyServerAndReconnect(paths, settings, "node.example.com");
                 Assert.Equal(before.Replace("server: 203.0.113.10", "server: node.example.com"), File.ReadAllText(profile));
                 Assert.False(MelbeToService.ReadCurrentNodeProfile(paths).serverIsIp);
-                Assert.True(Sandbox.Listens(box.Port));
+                Assert.True(MelbeToService.CanConnect(box.Port));
 
                 MelbeToService.ApplyCdnIpAndReconnect(paths, settings, "127.0.0.11");
                 Assert.Equal("127.0.0.11", MelbeToService.ReadCurrentNodeProfile(paths).server);
                 Assert.Contains("server: 127.0.0.11", File.ReadAllText(paths.CoreProfilePath));
-                Assert.True(Sandbox.Listens(box.Port));
+                Assert.True(MelbeToService.CanConnect(box.Port));
             }
             finally
             {

@@ -111,8 +111,11 @@ namespace DalvoNex
 
         public static void ClearState(MelbeToPaths paths)
         {
-            File.Delete(paths.StatePath);
-            File.Delete(GetExportedProfilePath(paths));
+            foreach (string path in new[] { paths.StatePath, GetExportedProfilePath(paths) })
+            {
+                // .NET Framework's File.Delete throws when the folder is missing.
+                if (File.Exists(path)) File.Delete(path);
+            }
         }
 
         /// <summary>
@@ -342,7 +345,7 @@ namespace DalvoNex
             File.Delete(paths.CorePidPath);
         }
 
-        private static bool CanConnect(int port)
+        internal static bool CanConnect(int port)
         {
             try
             {
