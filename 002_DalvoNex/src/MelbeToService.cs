@@ -77,9 +77,7 @@ namespace DalvoNex
 
         public static void SelfTest(MelbeToPaths paths)
         {
-            Settings settings = LoadSettings(paths);
-            string core = GetCorePath(paths, settings);
-            if (!File.Exists(core)) throw new FileNotFoundException("找不到代理核心：" + core, core);
+            GetCorePath(paths, LoadSettings(paths));
             ReadActivationHashes(paths);
             NodeProfileInfo node = ReadNode(paths.PrivateProfilePath);
             if (node == null || String.IsNullOrWhiteSpace(node.name) || String.IsNullOrWhiteSpace(node.type) || String.IsNullOrWhiteSpace(node.server))
@@ -146,7 +144,6 @@ namespace DalvoNex
             StopCore(paths);
             PrepareCoreProfile(paths, settings, ExportProfile(paths));
             string core = GetCorePath(paths, settings);
-            if (!File.Exists(core)) throw new FileNotFoundException("找不到代理核心：" + core, core);
             Directory.CreateDirectory(paths.CoreDataDir);
             ProcessStartInfo info = new ProcessStartInfo(core, "-d \"" + paths.CoreDataDir + "\" -f \"" + paths.CoreProfilePath + "\"");
             info.UseShellExecute = false;
@@ -297,9 +294,14 @@ namespace DalvoNex
             return result;
         }
 
+        /// <summary>
+        /// The core program's full path; throws naming it when it is missing.
+        /// </summary>
         private static string GetCorePath(MelbeToPaths paths, Settings settings)
         {
-            return Path.Combine(paths.BaseDir, settings.corePath ?? "");
+            string core = Path.Combine(paths.BaseDir, settings.corePath ?? "");
+            if (!File.Exists(core)) throw new FileNotFoundException("找不到代理核心：" + core, core);
+            return core;
         }
 
         private static string GetExportedProfilePath(MelbeToPaths paths)
