@@ -136,6 +136,9 @@ namespace DalvoNex {
             buttons.BackColor = pageBack;
             closeButton = CreateDialogButton("关闭", Color.FromArgb(38, 52, 66));
             closeButton.Click += delegate { Close(); };
+            // The title bar's close box stays live, so a close is cancelled while the close button
+            // is off: the running save posts back to this form.
+            FormClosing += delegate(object sender, FormClosingEventArgs e) { if (!closeButton.Enabled) e.Cancel = true; };
             saveButton = CreateDialogButton("保存并重连", blue);
             saveButton.Click += delegate { SaveAndReconnect(); };
             domainButton = CreateDialogButton("改为域名", cyan);
@@ -241,8 +244,8 @@ namespace DalvoNex {
                 try {
                     MelbeToService.ApplyServerAndReconnect(paths, settings, server);
                     // BeginInvoke marshals back to the UI thread; it needs a live window handle,
-                    // so closing the form while the work is queued is blocked by SetBusy disabling
-                    // the close button.
+                    // so closing the form while the work is queued is blocked: SetBusy disables
+                    // the close button and FormClosing cancels any other close meanwhile.
                     this.BeginInvoke((MethodInvoker)delegate {
                         SetBusy(false);
                         if (applyCallback != null) applyCallback(true, "当前节点 server 已保存并重连。");

@@ -7,6 +7,7 @@ using System.Management;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -122,7 +123,10 @@ namespace DalvoNex
             // Arguments with no space, tab or quote pass through unchanged, for example
             // --self-test.
             if (value.IndexOfAny(new char[] { ' ', '\t', '"' }) < 0) return value;
-            return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            // Backslashes are literal unless they come before a quote, so only those runs, and a
+            // run before the closing quote, are doubled.
+            string escaped = Regex.Replace(value, "(\\\\*)\"", "$1$1\\\"");
+            return "\"" + Regex.Replace(escaped, "(\\\\+)$", "$1$1") + "\"";
         }
 
         private static void RunHeadless(MelbeToPaths paths, Action action, string errorFileName)
