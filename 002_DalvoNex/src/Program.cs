@@ -126,7 +126,7 @@ namespace DalvoNex
             // Backslashes are literal unless they come before a quote, so only those runs, and a
             // run before the closing quote, are doubled.
             string escaped = Regex.Replace(value, "(\\\\*)\"", "$1$1\\\"");
-            return "\"" + Regex.Replace(escaped, "(\\\\+)$", "$1$1") + "\"";
+            return "\"" + Regex.Replace(escaped, "(\\\\+)\\z", "$1$1") + "\"";
         }
 
         private static void RunHeadless(MelbeToPaths paths, Action action, string errorFileName)
